@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+[DefaultExecutionOrder(400)] public sealed class CatProductionCoreContactProbe : MonoBehaviour {
+    CatProductionCoreClient client; CatProductionValidation.ContactSpec specification; Dictionary<string,CatProductionValidation.ContactCase> cases=new();
+    string output; bool stopped, replacementTrayObserved;
+    sealed class Anchor { public Vector3[] vertices; public string clip; } Dictionary<string,Anchor> anchors=new(); HashSet<string> observed=new(), notMeasured=new(), failedFeet=new(); List<Violation> violations=new(); List<string> failures=new();
+    Evidence evidence=new(); int generation=-1;
+    Mesh[] bakeBuffers;
+    List<Vector3>[] bakeVertices;
+    bool[] bakedThisFrame;
+    Dictionary<string,Vector3[]> footWork=new();
+    [System.Serializable] sealed class BoneTransform { public string name; public Vector3 localPosition; public Quaternion localRotation; public Vector3 localScale; public Vector3 worldPosition; }
+    [System.Serializable] sealed class Violation { public string clip, foot, anchorClip, animationState, renderEvidence; public int generation, eventId, vertex; public float clipSeconds, driftMeters, footLengthRatio, penetrationMeters; public bool supporting; public Vector3 reference, actual, afterRenderActual; public float afterRenderDriftMeters, afterRenderPenetrationMeters; public Matrix4x4 skinWorldMatrix, rootWorldMatrix; public BoneTransform[] bones; }
+    [System.Serializable] sealed class Evidence {
+        public string status="UNVERIFIED"; public string sourceHash, method, scope;
+        public float driftToleranceMeters,penetrationToleranceMeters;
+        public float maxDriftMeters,maxPenetrationMeters,maxFootLengthRatio; public int sampledFrames, comparedTaggedVertices,supportWindows,floorCheckedTaggedVertices;
+        public string[] clipsObserved,notMeasured; public Violation[] firstViolations;
+    }
+    [System.Serializable] sealed class TrayEvidence {
+        public string sourceHash; public string method;
+        public string status="UNVERIFIED"; public int sampledFrames,meshCount; public long comparedVertices,strictInteriorVertices;
+        public float maximumInteriorDepthMeters; public string[] clipsObserved,failures; public RimEvidence[] rimBoxes; public RimViolation[] firstViolations;
+        public string[] not_assessed;
+    }
+    [System.Serializable] sealed class RimEvidence { public string name,worstClip; public long comparedVertices,strictInteriorVertices; public float maximumInteriorDepthMeters,worstClipSeconds,worstCoreSeconds; public int worstMesh,worstVertex,generation,eventId; public Vector3 worstWorldPoint,worstBoxLocalPoint; public Matrix4x4 actualBoxLocalToWorld; }
+    [System.Serializable] sealed class RimViolation { public string clip,rim,animationState,renderEvidence; public int mesh,vertex,generation,eventId; public float clipSeconds,coreSeconds,depthMeters,afterRenderDepthMeters; public Vector3 world,boxLocal,afterRenderWorld; public Matrix4x4 skinWorldMatrix,boxWorldMatrix,rootWorldMatrix; }
+    TrayEvidence trayEvidence=new(); readonly Dictionary<string,RimEvidence> rimEvidence=new(); readonly HashSet<string> trayClips=new(),failedRimFrames=new(); readonly List<string> trayFailures=new(); readonly List<RimViolation> rimViolations=new();
+    static readonly HashSet<string> standingClips=new(){ "CheckBowl","RaiseHead","LookPlayer","WaitEmpty","EatEnter","EatExit","DrinkEnter","DrinkExit" };
+    public void Begin(CatProductionCoreClient core,string directory){ client=core; output=directory;
+        try { string path=CatProductionGallery.Argument("-contactSpec",""); if(string.IsNullOrEmpty(path))throw new System.InvalidOperationException("Live contactSpec is required for production acceptance");
+          specification=JsonUtility.FromJson<CatProductionValidation.ContactSpec>(File.ReadAllText(path)); if(specification==null||specification.feet==null||specification.cases==null)throw new System.InvalidOperationException("Invalid live contactSpec");
+            CatProductionGallery gallery=FindFirstObjectByType<CatProductionGallery>(); if(!(gallery&&gallery.assets)||string.IsNullOrEmpty(specification.sourceHash)||!string.Equals(specification.sourceHash,gallery.assets.sourceSha256,System.StringComparison.OrdinalIgnoreCase))throw new System.InvalidOperationException("Live contactSpec sourceHash does not match the actual loaded Player assets");
+          foreach(CatProductionValidation.ContactCase item in specification.cases)cases[item.clip]=item; evidence.sourceHash=specification.sourceHash; evidence.driftToleranceMeters=specification.driftToleranceMeters; trayEvidence.sourceHash=specification.sourceHash; trayEvidence.method="Every actual rendered cat skin vertex against all four actual primitive Rim OBBs on every live frame with authoritative visible LitterBox. Strict interior excludes boundary; depth is minimum world distance to six faces. Real root/props/Playables state, shared finite exact-box helper; no Core clock advancement."; trayEvidence.not_assessed=new[]{"Triangle-edge or face intersections without an interior vertex.","General self intersections and non-Rim prop collisions.","Unobserved actions, subjective appearance and naturalness."}; evidence.penetrationToleranceMeters=specification.penetrationToleranceMeters; evidence.method="LateUpdate after actual Presenter graph/root evaluation; actual BakeMesh per mesh, every source-tagged vertex in world space. Supporting anchors persist across clip boundaries and loops until an explicit lift/non-support, unsupported untagged pose, or session generation reset. No centroid-only gate and no extra root reconstruction."; evidence.scope="Every observed source contact window, including source-tagged pose transitions, turns, locomotion and holds; additionally standing bowl/look enter/exit clips. Floor penetration checks include every tagged foot vertex every measured frame, including working/non-supporting feet and untagged poses. Unknown contact windows are listed and not assumed supporting. Includes actual live root movement, graph blending and layers; no unobserved action is certified.";
+        } catch(System.Exception exception){ specification=null; failures.Add("LIVE_CONTACT_SETUP:"+exception.Message); } }
+    void LateUpdate(){ if(stopped||specification==null||!client||!client.presenter||!client.presenter.actor||client.Frame==null)return; if(generation!=client.Generation){generation=client.Generation;anchors.Clear();} CatProductionPresenter presenter=client.presenter; string clip=presenter.CurrentClip; if(string.IsNullOrEmpty(clip))return; CatProductionValidation.ContactCase contact; bool hasCase=cases.TryGetValue(clip,out contact), standing=standingClips.Contains(clip); if(!hasCase&&!standing){notMeasured.Add(clip);anchors.Clear();}
+      observed.Add(clip); float clipTime=(float)presenter.CurrentClipTime; if(clip=="WalkLoop")clipTime=Mathf.Repeat(clipTime,1.2f); SkinnedMeshRenderer[] skins=CatProductionAssets.OrderedSkins(presenter.actor); EnsureBakeBuffers(skins);System.Array.Clear(bakedThisFrame,0,bakedThisFrame.Length); evidence.sampledFrames++;
+      foreach(CatProductionValidation.ContactFoot foot in specification.feet){ bool supporting=standing; if(hasCase)foreach(CatProductionValidation.ContactWindow window in contact.windows??System.Array.Empty<CatProductionValidation.ContactWindow>())if(window.foot==foot.name&&clipTime>=window.start-0.00001f&&clipTime<=window.end+0.00001f){supporting=true;break;}
+        List<Vector3> baked=GetBakedVertices(skins,foot.mesh);Vector3[] actual;if(!footWork.TryGetValue(foot.name,out actual)||actual.Length!=foot.vertices.Length)footWork[foot.name]=actual=new Vector3[foot.vertices.Length];for(int j=0;j<actual.Length;j++)actual[j]=skins[foot.mesh].transform.TransformPoint(baked[foot.vertices[j]]);Anchor anchor=null;if(!supporting)anchors.Remove(foot.name);else if(!anchors.TryGetValue(foot.name,out anchor)){anchor=new Anchor{vertices=(Vector3[])actual.Clone(),clip=clip};anchors[foot.name]=anchor;evidence.supportWindows++;}
+        for(int j=0;j<actual.Length;j++){float drift=supporting?Vector3.Distance(actual[j],anchor.vertices[j]):0,penetration=Mathf.Max(0f,specification.floorMeters-actual[j].y),ratio=drift/Mathf.Max(0.00000001f,foot.footLengthMeters);evidence.maxDriftMeters=Mathf.Max(evidence.maxDriftMeters,drift);evidence.maxPenetrationMeters=Mathf.Max(evidence.maxPenetrationMeters,penetration);evidence.maxFootLengthRatio=Mathf.Max(evidence.maxFootLengthRatio,ratio);evidence.floorCheckedTaggedVertices++;if(supporting)evidence.comparedTaggedVertices++;
+          if((drift>specification.driftToleranceMeters||penetration>specification.penetrationToleranceMeters)&&failedFeet.Add(clip+":"+foot.name)){failures.Add("LIVE_CONTACT_FAIL:"+clip+":"+foot.name);SkinnedMeshRenderer skin=skins[foot.mesh];List<BoneTransform> bones=new();foreach(Transform t in skin.bones)bones.Add(new BoneTransform{name=t.name,localPosition=t.localPosition,localRotation=t.localRotation,localScale=t.localScale,worldPosition=t.position});Violation violation=new Violation{clip=clip,foot=foot.name,anchorClip=anchor!=null?anchor.clip:null,generation=generation,eventId=presenter.LastAppliedEventId,vertex=foot.vertices[j],clipSeconds=clipTime,driftMeters=drift,footLengthRatio=ratio,penetrationMeters=penetration,reference=anchor!=null?anchor.vertices[j]:actual[j],actual=actual[j],supporting=supporting,animationState=presenter.DebugAnimationState(),skinWorldMatrix=skin.localToWorldMatrix,rootWorldMatrix=presenter.motionRoot.localToWorldMatrix,bones=bones.ToArray()};string dir=Path.Combine(output,"NegativeFrames");Directory.CreateDirectory(dir);string file=Path.Combine(dir,clip+"_"+foot.name+"_generation"+generation+".json");File.WriteAllText(file,JsonUtility.ToJson(violation,true));CatProductionGallery gallery=FindFirstObjectByType<CatProductionGallery>();if(gallery){violation.renderEvidence=Path.Combine(dir,clip+"_"+foot.name+"_generation"+generation+".png");gallery.Capture(violation.renderEvidence,384);}else if(presenter.view)presenter.view.Render();Mesh after=new Mesh();skin.BakeMesh(after);Vector3 local=after.vertices[foot.vertices[j]];Object.Destroy(after);Vector3 world=skin.transform.TransformPoint(local);violation.afterRenderActual=world;violation.afterRenderDriftMeters=supporting?Vector3.Distance(world,anchor.vertices[j]):0f;violation.afterRenderPenetrationMeters=Mathf.Max(0f,specification.floorMeters-world.y);File.WriteAllText(file,JsonUtility.ToJson(violation,true));violations.Add(violation);} } }
+        ProbeLitterTray(presenter,skins,clip,clipTime);
+      }
+    void EnsureBakeBuffers(SkinnedMeshRenderer[] skins){if(bakeBuffers!=null&&bakeBuffers.Length==skins.Length)return;ReleaseBakeBuffers();bakeBuffers=new Mesh[skins.Length];bakeVertices=new List<Vector3>[skins.Length];bakedThisFrame=new bool[skins.Length];for(int i=0;i<skins.Length;i++){bakeBuffers[i]=new Mesh();bakeBuffers[i].MarkDynamic();bakeVertices[i]=new List<Vector3>(skins[i].sharedMesh.vertexCount);}}
+    List<Vector3> GetBakedVertices(SkinnedMeshRenderer[] skins,int mesh) {
+        if(!bakedThisFrame[mesh]){skins[mesh].BakeMesh(bakeBuffers[mesh]);bakeBuffers[mesh].GetVertices(bakeVertices[mesh]);bakedThisFrame[mesh]=true;}
+        return bakeVertices[mesh];
+    }
+    void FailTray(string reason){ if(!trayFailures.Contains(reason)){trayFailures.Add(reason);failures.Add(reason);} }
+    void ProbeLitterTray(CatProductionPresenter presenter,SkinnedMeshRenderer[] skins,string clip,float time){
+        bool visible=false; foreach(CatItemState item in client.Frame.items??System.Array.Empty<CatItemState>())if(item.name=="LitterBox")visible=item.visible;
+        if(visible&&(!presenter.litterBox||!presenter.litterBox.activeInHierarchy)) { FailTray("LIVE_LITTER_TRAY_VISIBILITY_FAIL"); return; }
+        if(!presenter.litterBox||!presenter.litterBox.activeInHierarchy) return;
+        if(presenter.litterBox.GetComponent<CatDesktopProp>()){
+            replacementTrayObserved=true;
+            trayEvidence.method="Legacy four-box litter probe is not applicable to the replacement rounded basin.";
+            trayEvidence.not_assessed=new[]{"Replacement basin mesh penetration requires a mesh-specific acceptance gate; previous primitive Rim-box PASS is not inherited."};
+            return;
+        }
+        try{
+            List<CatProductionValidation.PrimitiveBox> boxes=new(); foreach(MeshFilter filter in presenter.litterBox.GetComponentsInChildren<MeshFilter>()) if(filter.name.StartsWith("Rim",System.StringComparison.Ordinal)) boxes.Add(CatProductionValidation.PreparePrimitiveBox(filter)); if(boxes.Count!=4) throw new System.InvalidOperationException("Actual visible litter tray must expose all four primitive Rim boxes.");
+            if(skins.Length==0) throw new System.InvalidOperationException("No live cat skins for tray diagnosis.");
+            trayClips.Add(clip); trayEvidence.sampledFrames++; trayEvidence.meshCount=skins.Length;
+            foreach(CatProductionValidation.PrimitiveBox rim in boxes){
+                if(!rimEvidence.TryGetValue(rim.name,out RimEvidence evidence)) rimEvidence[rim.name]=evidence=new RimEvidence{name=rim.name,actualBoxLocalToWorld=rim.localToWorld};
+                for(int meshIndex=0;meshIndex<skins.Length;meshIndex++){
+                    List<Vector3> vertices=GetBakedVertices(skins,meshIndex); Matrix4x4 mesh=skins[meshIndex].transform.localToWorldMatrix;
+                    for(int vertexIndex=0;vertexIndex<vertices.Count;vertexIndex++){
+                        Vector3 world=mesh.MultiplyPoint3x4(vertices[vertexIndex]); evidence.comparedVertices++;trayEvidence.comparedVertices++;
+                        if(!CatProductionValidation.TryPrimitiveBoxInterior(rim,world,out Vector3 boxLocal,out float depth)) continue;
+                        evidence.strictInteriorVertices++;trayEvidence.strictInteriorVertices++;trayEvidence.maximumInteriorDepthMeters=Mathf.Max(trayEvidence.maximumInteriorDepthMeters,depth);
+                        if(depth>evidence.maximumInteriorDepthMeters){evidence.maximumInteriorDepthMeters=depth;evidence.worstClip=clip;evidence.worstClipSeconds=time;evidence.worstCoreSeconds=client.Frame.time;evidence.worstMesh=meshIndex;evidence.worstVertex=vertexIndex;evidence.worstWorldPoint=world;evidence.worstBoxLocalPoint=boxLocal;evidence.generation=generation;evidence.eventId=presenter.LastAppliedEventId;evidence.actualBoxLocalToWorld=rim.localToWorld;}
+                        string frame=clip+":"+rim.name;if(!failedRimFrames.Add(frame))continue;FailTray("LIVE_LITTER_RIM_INTERIOR:"+frame);
+                        RimViolation violation=new RimViolation{clip=clip,rim=rim.name,mesh=meshIndex,vertex=vertexIndex,generation=generation,eventId=presenter.LastAppliedEventId,clipSeconds=time,coreSeconds=client.Frame.time,depthMeters=depth,world=world,boxLocal=boxLocal,skinWorldMatrix=mesh,boxWorldMatrix=rim.localToWorld,rootWorldMatrix=presenter.motionRoot.localToWorldMatrix,animationState=presenter.DebugAnimationState()};
+                        string dir=Path.Combine(output,"NegativeTrayFrames");Directory.CreateDirectory(dir);string file=Path.Combine(dir,clip+"_"+rim.name+"_generation"+generation+".json");File.WriteAllText(file,JsonUtility.ToJson(violation,true));
+                        CatProductionGallery gallery=FindFirstObjectByType<CatProductionGallery>();if(gallery){violation.renderEvidence=Path.Combine(dir,clip+"_"+rim.name+"_generation"+generation+".png");gallery.Capture(violation.renderEvidence,384);}
+                        Mesh after=new Mesh();skins[meshIndex].BakeMesh(after);violation.afterRenderWorld=skins[meshIndex].transform.TransformPoint(after.vertices[vertexIndex]);Object.Destroy(after);CatProductionValidation.TryPrimitiveBoxInterior(rim,violation.afterRenderWorld,out _,out float afterDepth);violation.afterRenderDepthMeters=afterDepth;File.WriteAllText(file,JsonUtility.ToJson(violation,true));rimViolations.Add(violation);
+                    }
+                }
+            }
+        }catch(System.Exception exception){FailTray("LIVE_LITTER_TRAY_SETUP:"+exception.Message);}
+    }
+    public string[] Finish(){ if(stopped)return failures.ToArray();stopped=true; if(evidence.sampledFrames==0)failures.Add("LIVE_CONTACT_NO_SAMPLES"); evidence.status=failures.Count==0?"RUNTIME_PASS":"FAIL"; evidence.clipsObserved=new List<string>(observed).ToArray(); evidence.notMeasured=new List<string>(notMeasured).ToArray(); evidence.firstViolations=violations.ToArray(); if(!string.IsNullOrEmpty(output))File.WriteAllText(Path.Combine(output,"live-presenter-contacts.json"),JsonUtility.ToJson(evidence,true)); trayEvidence.status=replacementTrayObserved?"UNVERIFIED_REPLACEMENT_MESH":trayFailures.Count>0?"FAIL":trayEvidence.sampledFrames>0?"RUNTIME_PASS_IN_OBSERVED_POINT_BOX_SCOPE":"UNVERIFIED_NOT_OBSERVED"; trayEvidence.clipsObserved=new List<string>(trayClips).ToArray(); trayEvidence.rimBoxes=new List<RimEvidence>(rimEvidence.Values).ToArray(); trayEvidence.firstViolations=rimViolations.ToArray(); trayEvidence.failures=trayFailures.ToArray(); if(!string.IsNullOrEmpty(output))File.WriteAllText(Path.Combine(output,"live-litter-tray.json"),JsonUtility.ToJson(trayEvidence,true)); return failures.ToArray(); }
+    void ReleaseBakeBuffers(){if(bakeBuffers!=null)foreach(Mesh mesh in bakeBuffers)if(mesh)Destroy(mesh);bakeBuffers=null;}
+    void OnDestroy(){ReleaseBakeBuffers();}
+}
