@@ -239,6 +239,7 @@ public sealed class CatProductionPresenter : MonoBehaviour
         PlayBody("Idle_Stand", true, 0f, null, 0f);
         graph.Play();
         RegisterItems();
+        CreateRubDialogue();
         nextMicroAt = Time.time + 4f;
     }
 
@@ -894,7 +895,7 @@ public sealed class CatProductionPresenter : MonoBehaviour
         string cue = afterTurnCue; afterTurnCue = null;
         if (finishingBowlTurn) {
             finishingBowlTurn = false; string hold = afterBowlTurnHold; afterBowlTurnHold = null;
-            if (hold != null) PlayBody(hold, true);
+            if (hold != null) PlayBody(hold, true, 0f);
         } else if (navigationWaitingTurn) { navigationWaitingTurn = false; StartNavigationSegment("WalkStart"); }
         else if (deferredTurnBody != null) {
             string deferred = deferredTurnBody; deferredTurnBody = null;
