@@ -65,7 +65,7 @@ public static class ProductionScene
             weights[i] = new BoneWeight { boneIndex0 = bone, weight0 = 1 };
             if (i < Rig.Length) poses[i] = bones[i].worldToLocalMatrix * skin.transform.localToWorldMatrix;
         }
-        mesh.vertices = vertices; mesh.boneWeights = weights; mesh.bindposes = poses;
+        mesh.vertices = vertices; mesh.normals = Array.ConvertAll(vertices, v => Vector3.up); mesh.boneWeights = weights; mesh.bindposes = poses;
         foreach (int eye in new[] { 6, 7 })
         {
             var delta = new Vector3[vertices.Length]; delta[eye] = new Vector3(0, -.004f, 0);

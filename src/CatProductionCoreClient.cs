@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
 
 [Serializable] public class CatProductionCoreEnvelope { public string sessionId; public string scenario; public string error; public int generation; public bool requiresSynchronization; public CatFrame frame; }
-
 
 // Drives the presenter from the Core bridge's /core/... commands, stepping the Core by real elapsed time.
 public class CatProductionCoreClient : MonoBehaviour
@@ -20,9 +22,9 @@ public class CatProductionCoreClient : MonoBehaviour
     public string SessionId { get; private set; } = "";
     public int Cursor { get; private set; }
     public event Action<CatProductionCoreEnvelope> OnFrame;
-    readonly System.Collections.Generic.Queue<string> queue = new System.Collections.Generic.Queue<string>();
+    readonly Queue<string> queue = new Queue<string>();
     float steppedAt, silentUntil;
-    System.Diagnostics.Process ownedServer;
+    Process ownedServer;
 
     [Serializable] class CommandBody { public float seconds; public int after; public string scenario, sessionId; }
 
@@ -41,9 +43,9 @@ public class CatProductionCoreClient : MonoBehaviour
         yield return Health(2);
         if (!Connected)
         {
-            string root = System.IO.Directory.GetParent(System.IO.Directory.GetParent(Application.dataPath).FullName).FullName;
-            string script = System.IO.Path.Combine(root, "Tools", "CatWhitebox", "server.js");
-            try { ownedServer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("node", "\"" + script + "\"") { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true }); }
+            string root = Directory.GetParent(Directory.GetParent(Application.dataPath).FullName).FullName;
+            string script = Path.Combine(root, "Tools", "CatWhitebox", "server.js");
+            try { ownedServer = Process.Start(new ProcessStartInfo("node", "\"" + script + "\"") { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true }); }
             catch (Exception e) { Error = "Cannot start Core bridge: " + e.Message; yield break; }
             for (int attempt = 0; attempt < 40 && !Connected; attempt++) { yield return new WaitForSecondsRealtime(.25f); yield return Health(1); }
         }

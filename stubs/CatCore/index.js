@@ -182,4 +182,4 @@ class Core {
       travelProgress: g.progress, currentGoalDuration: now(s) - g.started };
   }
 }
-module.exports = { createCore: options => new Core(options), scenarios: Object.keys(SCENARIOS) };
+module.exports = { createCore: options => new Core(options) };
