@@ -97,7 +97,7 @@ public static class ProductionScene
             return bowl.gameObject;
         }
         var litter = Part("litterBox", scene, null, 0, 0, 0);
-        Part("Sand", litter, Cube, 0, .01f, 0, .3f, .02f, .22f);
+        Part("Sand", litter, Cube, 0, -.01f, 0, .3f, .02f, .22f);
         Part("RimNorth", litter, Cube, 0, .03f, .115f, .32f, .06f, .01f);
         Part("RimSouth", litter, Cube, 0, .03f, -.115f, .32f, .06f, .01f);
         Part("RimEast", litter, Cube, .155f, .03f, 0, .01f, .06f, .22f);
@@ -114,7 +114,7 @@ public static class ProductionScene
         presenter.foodBowl = Bowl("foodBowl"); presenter.waterBowl = Bowl("waterBowl");
         presenter.bed = Part("bed", scene, Cube, 0, .015f, 0, .25f, .03f, .18f).gameObject;
         presenter.litterBox = litter.gameObject; presenter.toy = toy.gameObject;
-        presenter.RubTarget = Part("RubTarget", scene, Sphere, 0, 0, 0, .03f, .03f, .03f);
+        presenter.RubTarget = Part("Visible rub hand", scene, Sphere, 0, 0, 0, .03f, .03f, .03f);
         root.AddComponent<CatProductionCoreClient>().presenter = presenter;
         root.AddComponent<CatProductionLauncher>();
         var validation = root.AddComponent<CatProductionValidation>();

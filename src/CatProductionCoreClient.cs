@@ -23,7 +23,7 @@ public class CatProductionCoreClient : MonoBehaviour
     public int Cursor { get; private set; }
     public event Action<CatProductionCoreEnvelope> OnFrame;
     readonly Queue<string> queue = new Queue<string>();
-    float steppedAt, silentUntil;
+    float steppedAt, silentUntil; bool healthy;
     Process ownedServer;
 
     [Serializable] class CommandBody { public float seconds; public int after; public string scenario, sessionId; }
@@ -41,15 +41,15 @@ public class CatProductionCoreClient : MonoBehaviour
     IEnumerator Start()
     {
         yield return Health(2);
-        if (!Connected)
+        if (!healthy)
         {
             string root = Directory.GetParent(Directory.GetParent(Application.dataPath).FullName).FullName;
             string script = Path.Combine(root, "Tools", "CatWhitebox", "server.js");
             try { ownedServer = Process.Start(new ProcessStartInfo("node", "\"" + script + "\"") { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true }); }
             catch (Exception e) { Error = "Cannot start Core bridge: " + e.Message; yield break; }
-            for (int attempt = 0; attempt < 40 && !Connected; attempt++) { yield return new WaitForSecondsRealtime(.25f); yield return Health(1); }
+            for (int attempt = 0; attempt < 40 && !healthy; attempt++) { yield return new WaitForSecondsRealtime(.25f); yield return Health(1); }
         }
-        if (!Connected) { Error = "Core bridge unavailable. Run npm run whitebox:server in the repository."; yield break; }
+        if (!healthy) { Error = "Core bridge unavailable. Run npm run whitebox:server in the repository."; yield break; }
         yield return Send("/reset");
         while (true)
         {
@@ -65,7 +65,7 @@ public class CatProductionCoreClient : MonoBehaviour
 
     IEnumerator Health(int timeout)
     {
-        using (var health = UnityWebRequest.Get(BaseUrl + "/health")) { health.timeout = timeout; yield return health.SendWebRequest(); Connected = health.result == UnityWebRequest.Result.Success; }
+        using (var health = UnityWebRequest.Get(BaseUrl + "/health")) { health.timeout = timeout; yield return health.SendWebRequest(); healthy = health.result == UnityWebRequest.Result.Success; }
     }
 
     IEnumerator Send(string path, float seconds = 0)

@@ -112,7 +112,7 @@ public sealed class CatProductionFaceController : MonoBehaviour {
     public void Advance(float seconds) {
         if (mode == Control.Timed) {
             Elapsed += Mathf.Max(0f, seconds);
-            if (Elapsed >= profile.Duration) {
+            if (Elapsed >= profile.Duration - 1e-5f) {
                 Elapsed = profile.Duration; mode = Control.Authored;
             }
         }
