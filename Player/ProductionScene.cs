@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
 using static UnityEngine.PrimitiveType;
+using static WhiteboxScene;
 
 public static class ProductionScene
 {
@@ -19,16 +20,6 @@ public static class ProductionScene
         ("Head", 4, .02f, .03f, 0), ("Eye_L", 5, .03f, .01f, .015f), ("Eye_R", 5, .03f, .01f, -.015f), ("Ear_L", 5, 0, .03f, .02f), ("Ear_R", 5, 0, .03f, -.02f),
         ("Tongue", 5, .02f, -.02f, 0), ("Tail_01", 1, -.04f, .01f, 0) };
     static readonly (float x, float z, int bone)[] Feet = { (.05f, .03f, 3), (.05f, -.03f, 3), (-.05f, .03f, 1), (-.05f, -.03f, 1) };
-
-    static Transform Part(string name, Transform parent, PrimitiveType? shape, float x, float y, float z, float sx = 1, float sy = 1, float sz = 1)
-    {
-        var part = shape == null ? new GameObject(name) : GameObject.CreatePrimitive(shape.Value);
-        part.name = name;
-        part.transform.SetParent(parent, false);
-        part.transform.localPosition = new Vector3(x, y, z);
-        part.transform.localScale = new Vector3(sx, sy, sz);
-        return part.transform;
-    }
 
     static AnimationClip Clip(string name, float length) => new AnimationClip { name = name, length = length };
 

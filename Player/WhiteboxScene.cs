@@ -3,7 +3,7 @@ using static UnityEngine.PrimitiveType;
 
 public static class WhiteboxScene
 {
-    static Transform Part(string name, Transform parent, PrimitiveType? shape, float x, float y, float z, float sx = 1, float sy = 1, float sz = 1)
+    internal static Transform Part(string name, Transform parent, PrimitiveType? shape, float x, float y, float z, float sx = 1, float sy = 1, float sz = 1)
     {
         var part = shape == null ? new GameObject(name) : GameObject.CreatePrimitive(shape.Value);
         part.name = name;
