@@ -6,8 +6,8 @@ const root = path.resolve(__dirname, '..', '..'), sessionId = crypto.randomUUID(
 let core = null, saved = null, generation = 0;
 
 const commands = {
-  reset: b => { core = createCore({ seed: typeof b.seed === 'number' ? b.seed : core ? core.seed : 12345, scenario: b.scenario || (core ? core.scenario : 'autonomous') }); generation++; },
-  step: b => core.step(Math.max(0, +b.seconds || 0)),
+  reset: b => { core = createCore({ seed: typeof b.seed === 'number' ? b.seed : core.seed, scenario: b.scenario || core.scenario }); generation++; },
+  step: b => core.step(Math.max(0, b.seconds)),
   pet: () => core.pet(),
   'refill-food': () => core.refillFood(),
   'refill-water': () => core.refillWater(),
@@ -24,12 +24,11 @@ const commands = {
 
 function answer(url, body) {
   const envelope = url.startsWith('/core/'), name = url.slice(envelope ? 6 : 1);
-  if (!commands[name] || (name === 'connect' && !envelope)) return [404, { error: 'Unknown command ' + url }];
   if (!core) core = createCore({ seed: 12345, scenario: 'autonomous' });
   const before = core.lastEventId, sync = name === 'reset' || name === 'load';
   commands[name](body);
   const frame = core.frame(sync ? 0 : typeof body.after === 'number' ? body.after : before);
-  return [200, envelope ? { sessionId, scenario: core.scenario, error: '', generation, requiresSynchronization: sync || name === 'connect', frame } : frame];
+  return [200, envelope ? { sessionId, scenario: core.scenario, generation, requiresSynchronization: sync || name === 'connect', frame } : frame];
 }
 
 http.createServer((req, res) => {
@@ -37,8 +36,7 @@ http.createServer((req, res) => {
   req.on('data', chunk => text += chunk);
   req.on('end', () => {
     let status, result;
-    if (req.method === 'GET' && req.url === '/health') [status, result] = [200, { ok: true, sessionId }];
-    else if (req.method !== 'POST') [status, result] = [404, { error: 'Unknown ' + req.method + ' ' + req.url }];
+    if (req.method === 'GET' && req.url === '/health') [status, result] = [200, { ok: true }];
     else try { [status, result] = answer(req.url, JSON.parse(text || '{}')); } catch (e) { [status, result] = [400, { error: e.message }]; }
     res.writeHead(status, { 'Content-Type': 'application/json' });
     res.end(JSON.stringify(result));

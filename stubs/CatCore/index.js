@@ -112,7 +112,7 @@ function act(s, [, name, arg]) {
     const g = s.goal;
     g.travel = Math.round((TRAVEL[g.target] + .4 * rand(s) - .2) * 20) / 20; g.travelAt = now(s);
     phase(s, 'Travel');
-    emit(s, 'TravelStarted', { travelDuration: g.travel, logicalDistance: g.travel * .5 });
+    emit(s, 'TravelStarted', { travelDuration: g.travel });
   } else if (arg === 'empty') { s.emptyKnown[s.goal.type] = true; emit(s, bowl.empty, { itemType: GOALS[s.goal.type].item }); }
   else emit(s, arg);
 }
@@ -134,7 +134,7 @@ function tick(s) {
 }
 
 class Core {
-  constructor({ seed = 12345, scenario = 'autonomous' } = {}) {
+  constructor({ seed, scenario }) {
     const setup = SCENARIOS[scenario];
     if (!setup) throw new Error('Unknown scenario ' + scenario);
     const s = this.s = { seed, scenario, rng: seed >>> 0, ticks: 0, carry: 0, lastEventId: 0, events: [], recentGoals: [], sleepBlockedUntil: 0,
@@ -155,26 +155,26 @@ class Core {
   }
   pet() {
     const s = this.s, g = s.goal;
-    if (g.type === 'UseLitter' && g.phase === 'Interact') { emit(s, 'PlayerPet', { reaction: 'PetIgnored' }); return emit(s, 'PetIgnored'); }
+    if (g.type === 'UseLitter' && g.phase === 'Interact') { emit(s, 'PlayerPet'); return emit(s, 'PetIgnored'); }
     const reaction = REACTIONS[Math.min(++g.pets, 4) - 1];
-    emit(s, 'PlayerPet', { reaction }); emit(s, reaction, { reaction });
+    emit(s, 'PlayerPet'); emit(s, reaction);
     if (g.type === 'Sleep' && g.phase === 'Interact' && g.pets >= 6) { // a sleeping cat tolerates a few touches, then wakes
       emit(s, 'Wake'); s.sleepBlockedUntil = now(s) + 60; end(s, 'GoalInterrupted', 'RepeatedPetting');
     }
   }
   refill(goalType) {
-    const s = this.s, g = s.goal, bowl = BOWLS[goalType], amount = bowl.full - s.supplies[bowl.supply];
+    const s = this.s, g = s.goal, bowl = BOWLS[goalType];
     s.supplies[bowl.supply] = bowl.full; s.emptyKnown[goalType] = false;
-    emit(s, bowl.refilled, { itemType: GOALS[goalType].item, amount });
+    emit(s, bowl.refilled, { itemType: GOALS[goalType].item });
     if (g.type === goalType && g.phase === 'Interact' && !g.active) { g.plan = []; g.active = true; emit(s, goalType); }
     else if (g.type === 'Idle' && best(s) !== 'Idle') g.idleFor = 0; // the sound of the bowl ends a rest
   }
   refillFood() { this.refill('Eat'); }
   refillWater() { this.refill('Drink'); }
-  cleanLitter() { const s = this.s; emit(s, 'LitterCleaned', { itemType: 'LitterBox', amount: s.supplies.litterWaste }); s.supplies.litterWaste = 0; }
+  cleanLitter() { const s = this.s; emit(s, 'LitterCleaned', { itemType: 'LitterBox' }); s.supplies.litterWaste = 0; }
   save() { return JSON.stringify(this.s); }
   load(snapshot) { this.s = JSON.parse(snapshot); }
-  frame(after = 0) {
+  frame(after) {
     const s = this.s, g = s.goal, list = o => Object.entries(o).map(([name, value]) => ({ name, value: Math.round(value * 1000) / 1000 }));
     return { contractVersion: 1, seed: s.seed, time: now(s), lastEventId: s.lastEventId, events: s.events.filter(e => e.eventId > after),
       needs: list(s.needs), scores: list(scores(s)), supplies: list(s.supplies), items: Object.entries(s.items).map(([name, visible]) => ({ name, visible })),

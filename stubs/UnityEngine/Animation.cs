@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public class AnimationClip : Object
     {
@@ -14,14 +14,11 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) : this(time, value, 0, 0) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     public class AnimationCurve
     {
         public Keyframe[] keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public int length => keys.Length;
 
         public float Evaluate(float time)
@@ -52,11 +49,7 @@ namespace UnityEngine
         public int transformCount
         {
             get => paths.Count;
-            set
-            {
-                while (paths.Count > value) { paths.RemoveAt(paths.Count - 1); active.RemoveAt(active.Count - 1); }
-                while (paths.Count < value) { paths.Add(""); active.Add(true); }
-            }
+            set { while (paths.Count < value) { paths.Add(""); active.Add(true); } }
         }
         public string GetTransformPath(int index) => paths[index];
         public void SetTransformPath(int index, string path) => paths[index] = path;

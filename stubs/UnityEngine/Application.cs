@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 namespace UnityEngine
 {
-    public enum SystemLanguage { Chinese = 6, English = 10, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
+    public enum SystemLanguage { Chinese = 6, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
 
     public static partial class Application
     {
@@ -15,15 +15,7 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static string unityVersion => "6000.0.0f1";
         public static int targetFrameRate { get; set; } = 60;
-        public static SystemLanguage systemLanguage
-        {
-            get
-            {
-                var c = CultureInfo.CurrentCulture;
-                if (c.TwoLetterISOLanguageName == "zh") return c.Name.Contains("Hant") || c.Name.EndsWith("TW") || c.Name.EndsWith("HK") || c.Name.EndsWith("MO") ? SystemLanguage.ChineseTraditional : SystemLanguage.ChineseSimplified;
-                return c.TwoLetterISOLanguageName == "en" ? SystemLanguage.English : SystemLanguage.Unknown;
-            }
-        }
+        public static SystemLanguage systemLanguage => CultureInfo.CurrentCulture.TwoLetterISOLanguageName == "zh" ? SystemLanguage.ChineseSimplified : SystemLanguage.Unknown;
         public static void Quit(int exitCode = 0) { if (EngineLoop.Quitting) return; EngineLoop.Quitting = true; EngineLoop.ExitCode = exitCode; }
     }
 
@@ -36,8 +28,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine(exception);
     }
 }

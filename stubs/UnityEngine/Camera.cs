@@ -4,13 +4,13 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
         public static Camera main => EngineLoop.objects.SelectMany(g => g.components).OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
-        public float fieldOfView = 60, orthographicSize = 5, nearClipPlane = .3f, farClipPlane = 1000, depth;
+        public float fieldOfView = 60, orthographicSize = 5, nearClipPlane = .3f;
         public bool orthographic;
         public Rect rect = new Rect(0, 0, 1, 1);
         public Color backgroundColor;

@@ -29,7 +29,7 @@ namespace UnityEngine
                 var members = new List<MemberInfo>();
                 for (var t = type; t != null && t != typeof(object); t = t.BaseType)
                     members.InsertRange(0, t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && !f.IsInitOnly && Serializable(f.FieldType)));
+                        .Where(f => f.IsPublic && !f.IsNotSerialized && !f.IsInitOnly && Serializable(f.FieldType)));
                 return members;
             }
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)

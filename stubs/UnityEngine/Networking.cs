@@ -7,31 +7,29 @@ using System.Threading;
 using System.Threading.Tasks;
 namespace UnityEngine.Networking
 {
-    public class UploadHandler { public byte[] data { get; protected set; } }
-    public sealed class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { this.data = data; } }
-    public class DownloadHandler
+    public sealed class UploadHandlerRaw { public byte[] data { get; } public UploadHandlerRaw(byte[] data) { this.data = data; } }
+    public sealed class DownloadHandlerBuffer
     {
         public byte[] data { get; internal set; }
         public string text => data == null ? "" : Encoding.UTF8.GetString(data);
     }
-    public sealed class DownloadHandlerBuffer : DownloadHandler { }
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+    public sealed class UnityWebRequestAsyncOperation
     {
         public UnityWebRequest webRequest { get; internal set; }
-        public override bool isDone => webRequest.isDone;
+        public bool isDone => webRequest.isDone;
     }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success, ConnectionError, ProtocolError }
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         Task task;
         public string url, method;
         public int timeout;
-        public UploadHandler uploadHandler;
-        public DownloadHandler downloadHandler;
+        public UploadHandlerRaw uploadHandler;
+        public DownloadHandlerBuffer downloadHandler;
         public Result result { get; private set; }
         public string error { get; private set; }
         public bool isDone => task != null && task.IsCompleted;

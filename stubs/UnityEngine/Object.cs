@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -28,15 +28,13 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (original is Component c) { var g = Instantiate(c.gameObject, parent); return (T)(Object)g.components[c.gameObject.components.IndexOf(c)]; }
-            if (original is not GameObject source) { var o = (T)original.MemberwiseClone(); o.name = original.name + "(Clone)"; return o; }
-            var map = new Dictionary<object, object>();
+            var source = original as GameObject; var map = new Dictionary<object, object>();
             var root = Copy(source, map); root.name = source.name + "(Clone)"; root.active = false;
             root.transform.SetParent(parent, false);
             foreach (var pair in map)
                 for (var t = pair.Key.GetType(); pair.Key is Component && !(pair.Key is Transform) && t != typeof(Component); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!f.IsNotSerialized && (t.Assembly == typeof(Object).Assembly || f.IsPublic || f.IsDefined(typeof(SerializeField))))
+                        if (!f.IsNotSerialized && (t.Assembly == typeof(Object).Assembly || f.IsPublic))
                             f.SetValue(pair.Value, Remap(f.GetValue(pair.Key), map));
             root.SetActive(source.active);
             return (T)(Object)root;
@@ -66,11 +64,7 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
         public Transform transform { get; }
-        public GameObject(string name, params Type[] components)
-        {
-            this.name = name; transform = new Transform(); Attach(transform); EngineLoop.objects.Add(this);
-            foreach (var t in components) AddComponent(t);
-        }
+        public GameObject(string name) { this.name = name; transform = new Transform(); Attach(transform); EngineLoop.objects.Add(this); }
         internal void Attach(Component c) { c.go = this; components.Add(c); if (c is MonoBehaviour b) EngineLoop.Register(b); }
         public Component AddComponent(Type type)
         {
@@ -106,7 +100,7 @@ namespace UnityEngine
             foreach (var c in components.ToArray()) if (on) c.Wake(); else c.Sleep();
             foreach (Transform t in transform.children.ToArray()) if (t.gameObject.active) t.gameObject.Propagate(on);
         }
-        public static GameObject Find(string name) => EngineLoop.objects.FirstOrDefault(g => g.activeInHierarchy && (name.StartsWith("/") ? Path(g.transform) == name : Path(g.transform).EndsWith("/" + name)));
+        public static GameObject Find(string name) => EngineLoop.objects.FirstOrDefault(g => g.activeInHierarchy && Path(g.transform).EndsWith("/" + name));
         static string Path(Transform t) => (t.parent ? Path(t.parent) : "") + "/" + t.name;
         internal override void DestroyNow()
         {
@@ -125,9 +119,7 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string tag) => go.CompareTag(tag);
-        public Component GetComponent(Type t) => go.GetComponent(t);
         public T GetComponent<T>() => go.GetComponent<T>();
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
@@ -137,16 +129,8 @@ namespace UnityEngine
             try { return m?.Invoke(this, args); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return null; }
         }
-        internal void Wake()
-        {
-            if (!awoken) { awoken = true; Call("Awake"); }
-            if (this is Behaviour b && b.enabled) Call("OnEnable");
-        }
-        internal void Sleep()
-        {
-            if (this is MonoBehaviour m) m.StopAllCoroutines();
-            if (awoken && this is Behaviour b && b.enabled) Call("OnDisable");
-        }
+        internal void Wake() { if (!awoken) { awoken = true; Call("Awake"); } }
+        internal void Sleep() { if (this is MonoBehaviour m) m.StopAllCoroutines(); }
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -159,9 +143,8 @@ namespace UnityEngine
 
     public partial class Behaviour : Component
     {
-        bool on = true;
-        public bool enabled { get => on; set { if (on == value) return; on = value; if (awoken && go.activeInHierarchy) Call(value ? "OnEnable" : "OnDisable"); } }
-        public bool isActiveAndEnabled => on && go.activeInHierarchy;
+        public bool enabled = true;
+        public bool isActiveAndEnabled => enabled && go.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour

@@ -9,7 +9,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point;
         public float distance;
         public Collider collider;
         public Transform transform => collider.transform;
@@ -17,7 +16,6 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
-        public bool enabled = true;
         // Distance along the local-space ray o + t*d to the first hit, or infinity.
         internal abstract float Hit(Vector3 o, Vector3 d);
 
@@ -95,10 +93,10 @@ namespace UnityEngine
             foreach (var g in EngineLoop.objects)
             foreach (var c in g.GetComponents<Collider>())
             {
-                if (!c.enabled || !g.activeInHierarchy) continue;
+                if (!g.activeInHierarchy) continue;
                 Matrix4x4 w = c.transform.worldToLocalMatrix;
                 float t = c.Hit(w.MultiplyPoint3x4(ray.origin), w.MultiplyVector(ray.direction));
-                if (t <= hitInfo.distance) hitInfo = new RaycastHit { collider = c, distance = t, point = ray.origin + ray.direction * t };
+                if (t <= hitInfo.distance) hitInfo = new RaycastHit { collider = c, distance = t };
             }
             return hitInfo.collider;
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { Manual }
 
     // The shared state behind the playable structs.
     public sealed class PlayableHandle
@@ -127,7 +127,6 @@ namespace UnityEngine.Animations
     {
         PlayableHandle handle;
         public PlayableHandle GetHandle() => handle;
-        public static implicit operator Playable(AnimationClipPlayable playable) => new Playable { handle = playable.handle };
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { handle = graph.Add(0, clip) };
         public AnimationClip GetAnimationClip() => handle.clip;
         public void SetApplyFootIK(bool value) { }
@@ -138,7 +137,6 @@ namespace UnityEngine.Animations
     {
         PlayableHandle handle;
         public PlayableHandle GetHandle() => handle;
-        public static implicit operator Playable(AnimationMixerPlayable playable) => new Playable { handle = playable.handle };
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount) => new AnimationMixerPlayable { handle = graph.Add(inputCount) };
     }
 
@@ -146,7 +144,6 @@ namespace UnityEngine.Animations
     {
         PlayableHandle handle;
         public PlayableHandle GetHandle() => handle;
-        public static implicit operator Playable(AnimationLayerMixerPlayable playable) => new Playable { handle = playable.handle };
         public static AnimationLayerMixerPlayable Create(PlayableGraph graph, int inputCount) => new AnimationLayerMixerPlayable { handle = graph.Add(inputCount) };
         // Masks select the bones a layer moves; the blank clips move none.
         public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask) { }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder, Cube, Quad }
 
     public partial class GameObject
     {
@@ -37,12 +37,10 @@ namespace UnityEngine
             switch (type)
             {
                 case PrimitiveType.Sphere:
-                case PrimitiveType.Capsule:
-                    int e = type == PrimitiveType.Capsule ? 1 : 0;
-                    for (int i = 0; i <= 16 + e; i++)
+                    for (int i = 0; i <= 16; i++)
                     {
-                        float f = Mathf.PI * ((i <= 8 ? i : i - e) / 16f - .5f);
-                        Ring(.5f * Mathf.Cos(f), .5f * Mathf.Sin(f) + (i <= 8 ? -.5f : .5f) * e, Mathf.Cos(f), Mathf.Sin(f));
+                        float f = Mathf.PI * (i / 16f - .5f);
+                        Ring(.5f * Mathf.Cos(f), .5f * Mathf.Sin(f), Mathf.Cos(f), Mathf.Sin(f));
                     }
                     break;
                 case PrimitiveType.Cylinder:
@@ -51,7 +49,6 @@ namespace UnityEngine
                 case PrimitiveType.Cube:
                     foreach (var d in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back }) Face(d, d * .5f, .5f);
                     break;
-                case PrimitiveType.Plane: Face(Vector3.up, Vector3.zero, 5); break;
                 default: Face(Vector3.back, Vector3.zero, .5f); break;
             }
             var mesh = new Mesh { name = type.ToString(), vertices = v.ToArray(), normals = n.ToArray(), uv = uv.ToArray(), triangles = t.ToArray() };

@@ -1,14 +1,13 @@
-// Stand-in for Unity's rendering resources: materials keep their values, shaders are names, Texture2D keeps real pixels and encodes real PNGs; nothing is drawn (Blit copies nothing, ReadPixels leaves the texture blank).
-using System.Collections.Generic;
+// Stand-in for Unity's rendering resources: materials hold no shader properties, shaders are names, Texture2D keeps real pixels and encodes real PNGs; nothing is drawn (Blit copies nothing, ReadPixels leaves the texture blank).
 using System.IO;
 using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGB24 = 3 }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum RenderTextureReadWrite { Default }
+    public enum FilterMode { Bilinear }
 
     public class Shader : Object
     {
@@ -17,14 +16,12 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public Shader shader;
-        public Material(Shader shader) { this.shader = shader; }
-        public Color color { get => (Color)values.GetValueOrDefault("_Color", Color.white); set => values["_Color"] = value; }
-        public Texture mainTexture { get => values.GetValueOrDefault("_MainTex") as Texture; set => values["_MainTex"] = value; }
-        public bool HasProperty(string name) => values.ContainsKey(name);
-        public void SetFloat(string name, float value) => values[name] = value;
-        public void SetTexture(string name, Texture value) => values[name] = value;
+        public Material(Shader shader) { }
+        public Color color;
+        public Texture mainTexture;
+        public bool HasProperty(string name) => false;
+        public void SetFloat(string name, float value) { }
+        public void SetTexture(string name, Texture value) { }
     }
 
     public class Texture : Object
@@ -36,10 +33,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         readonly Color[] pixels;
-        readonly bool alpha;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; pixels = new Color[width * height]; alpha = textureFormat != TextureFormat.RGB24;
+            this.width = width; this.height = height; pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public void ReadPixels(Rect source, int destX, int destY) { }
@@ -47,18 +43,16 @@ namespace UnityEngine
 
         public byte[] EncodeToPNG()
         {
-            int channels = alpha ? 4 : 3;
             var data = new MemoryStream();
             using (var z = new ZLibStream(data, CompressionLevel.Fastest, true))
             {
-                var row = new byte[1 + width * channels];
+                var row = new byte[1 + width * 3];
                 for (int y = height - 1; y >= 0; y--)
                 {
                     for (int x = 0; x < width; x++)
                     {
-                        Color p = pixels[y * width + x]; int o = 1 + x * channels;
+                        Color p = pixels[y * width + x]; int o = 1 + x * 3;
                         row[o] = Byte(p.r); row[o + 1] = Byte(p.g); row[o + 2] = Byte(p.b);
-                        if (alpha) row[o + 3] = Byte(p.a);
                     }
                     z.Write(row);
                 }
@@ -66,7 +60,7 @@ namespace UnityEngine
             var png = new MemoryStream();
             png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
             Chunk(png, "IHDR", new byte[] { (byte)(width >> 24), (byte)(width >> 16), (byte)(width >> 8), (byte)width,
-                (byte)(height >> 24), (byte)(height >> 16), (byte)(height >> 8), (byte)height, 8, (byte)(alpha ? 6 : 2), 0, 0, 0 });
+                (byte)(height >> 24), (byte)(height >> 16), (byte)(height >> 8), (byte)height, 8, 2, 0, 0, 0 });
             Chunk(png, "IDAT", data.ToArray());
             Chunk(png, "IEND", new byte[0]);
             return png.ToArray();

@@ -17,7 +17,7 @@ namespace UnityEngine
                 var folder = Path.GetDirectoryName(Path.Combine(d, path));
                 if (Directory.Exists(folder))
                     foreach (var f in Directory.EnumerateFiles(folder, Path.GetFileName(path) + ".*"))
-                        if (!f.EndsWith(".meta") && new TextAsset(File.ReadAllText(f)) { name = Path.GetFileNameWithoutExtension(f) } is T t) return t;
+                        if (new TextAsset(File.ReadAllText(f)) { name = Path.GetFileNameWithoutExtension(f) } is T t) return t;
             }
             return null;
         }

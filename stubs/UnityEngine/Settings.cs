@@ -1,7 +1,7 @@
 // Stand-in for Unity's quality, system and graphics settings: a built-in pipeline on a null graphics device.
 namespace UnityEngine
 {
-    public enum ColorSpace { Gamma, Linear }
+    public enum ColorSpace { Linear }
 
     public static class QualitySettings
     {

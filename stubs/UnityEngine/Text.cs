@@ -1,9 +1,9 @@
 // Stand-in for Unity's 3D text: TextMesh keeps its settings (and brings a MeshRenderer); fonts come with a material and render nothing.
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
+    public enum FontStyle { Normal }
+    public enum TextAnchor { MiddleCenter }
+    public enum TextAlignment { Center }
 
     public class Font : Object
     {

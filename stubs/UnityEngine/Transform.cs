@@ -15,16 +15,14 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => up_ ? up_.children.IndexOf(this) : 0;
         public IEnumerator GetEnumerator() => children.GetEnumerator();
-        public void SetParent(Transform p, bool worldPositionStays = true)
+        public void SetParent(Transform p, bool worldPositionStays)
         {
-            Vector3 wp = position, ws = lossyScale; Quaternion wr = rotation; bool was = gameObject.activeInHierarchy;
+            bool was = gameObject.activeInHierarchy;
             up_?.children.Remove(this); up_ = p; p?.children.Add(this);
-            if (worldPositionStays) { position = wp; rotation = wr; localScale = p ? new Vector3(ws.x / p.lossyScale.x, ws.y / p.lossyScale.y, ws.z / p.lossyScale.z) : ws; }
             if (was != gameObject.activeInHierarchy) gameObject.Propagate(!was);
         }
         public Vector3 position { get => up_ ? up_.TransformPoint(localPosition) : localPosition; set => localPosition = up_ ? up_.InverseTransformPoint(value) : value; }
         public Quaternion rotation { get => up_ ? up_.rotation * localRotation : localRotation; set => localRotation = up_ ? Quaternion.Inverse(up_.rotation) * value : value; }
-        public Vector3 lossyScale => up_ ? Vector3.Scale(up_.lossyScale, localScale) : localScale;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Matrix4x4 localToWorldMatrix => up_ ? up_.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale) : Matrix4x4.TRS(localPosition, localRotation, localScale);
