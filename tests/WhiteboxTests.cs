@@ -127,12 +127,13 @@ public class WhiteboxTests : IDisposable
     }
 
     [Fact]
-    public void RubNarrationFollowsTheCaptionsToggle()
+    public void ApproachMeowsAndRubNarrationFollowsTheCaptionsToggle()
     {
         Open("approach");
         EngineLoop.Click("Pause");
         EngineLoop.Slide(1, 60);
         Until(() => bridge.captions.CurrentText == "猫猫蹭了蹭你的手。");
+        Assert.Contains(bridge.audioPresenter.GetComponent<AudioSource>().played, clip => clip.name == "PlaceholderMeow");
         EngineLoop.Frame();
         Assert.True(GameObject.Find("ActionDialogue") != null);
         EngineLoop.Click("Behaviour captions");

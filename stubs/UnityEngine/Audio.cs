@@ -1,4 +1,6 @@
-// Stand-in for Unity's audio: AudioClip keeps only its name; AudioSource plays nothing.
+// Stand-in for Unity's audio: AudioClip keeps only its name; AudioSource plays nothing and records each clip it was asked to play in `played`.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class AudioClip : Object
@@ -10,6 +12,7 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public bool playOnAwake = true;
-        public void PlayOneShot(AudioClip clip) { }
+        public readonly List<AudioClip> played = new List<AudioClip>();
+        public void PlayOneShot(AudioClip clip) => played.Add(clip);
     }
 }
