@@ -1,17 +1,16 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static Start;
 using V = CatProductionValidation;
 
 // The built Player's production acceptance runs, each given a contact spec for the placeholder's four feet.
 public class AcceptanceTests : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(Application.dataPath, "..", ".."));
     readonly string dir = Directory.CreateTempSubdirectory("acceptance").FullName;
 
     public void Dispose() { EngineLoop.Reset(); Directory.Delete(dir, true); }
@@ -22,10 +21,7 @@ public class AcceptanceTests : IDisposable
         EngineLoop.Reset();
         for (int i = 0; i < 4; i++) { spec.feet[i] = new V.ContactFoot { name = "F" + i, vertices = new[] { 12 + i }, footLengthMeters = .03f }; spec.cases[0].windows[i] = new V.ContactWindow { foot = "F" + i, end = 2 }; }
         File.WriteAllText(Path.Combine(dir, "spec.json"), JsonUtility.ToJson(spec));
-        var run = Process.Start(new ProcessStartInfo("dotnet", $"Player/bin/Debug/net10.0/Player.dll production {args} -contactSpec {dir}/spec.json -evidenceOutput {dir}") { WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true });
-        run.StandardInput.Write(input); run.StandardInput.Close();
-        string output = run.StandardOutput.ReadToEnd(); run.WaitForExit();
-        return (run.ExitCode, output);
+        return Start.Run($"production {args} -contactSpec {dir}/spec.json -evidenceOutput {dir}", input);
     }
 
     JObject Report(string name) => JObject.Parse(File.ReadAllText(Path.Combine(dir, name)));

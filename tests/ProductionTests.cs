@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class ProductionTests : IDisposable
 {
@@ -14,11 +15,6 @@ public class ProductionTests : IDisposable
 
     public void Dispose() { CultureInfo.CurrentCulture = culture; EngineLoop.Reset(); }
 
-    static void Until(Func<bool> done, double seconds = 30)
-    {
-        var end = DateTime.Now.AddSeconds(seconds);
-        while (!done()) { Assert.True(DateTime.Now < end, "timed out"); EngineLoop.Frame(); }
-    }
 
     // The production scene as the start builds it; without the Core the client never starts.
     void Open(string scenario)

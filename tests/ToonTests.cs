@@ -1,12 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class ToonTests : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(Application.dataPath, "..", ".."));
 
     public void Dispose() => EngineLoop.Reset();
 
@@ -24,10 +23,7 @@ public class ToonTests : IDisposable
         Clean();
         try
         {
-            var run = Process.Start(new ProcessStartInfo("dotnet", "Player/bin/Debug/net10.0/Player.dll toon -captureSample") { WorkingDirectory = Root, RedirectStandardOutput = true });
-            run.StandardOutput.ReadToEnd();
-            run.WaitForExit();
-            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(0, Run("toon -captureSample").code);
             Assert.Contains("\"sourceMeshUnchanged\":true", File.ReadAllText(Path.Combine(Root, "runtime-check.json")));
             Assert.Equal(27, Directory.GetFiles(Path.Combine(Root, "Stills")).Length);
             Assert.Equal("PNG 768x768", Png("Stills/C_Side_bg2.png"));

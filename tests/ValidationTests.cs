@@ -1,14 +1,13 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Start;
 using V = CatProductionValidation;
 
 public class ValidationTests : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(Application.dataPath, "..", ".."));
     readonly string dir = Directory.CreateTempSubdirectory("validation").FullName;
     CatProductionGallery gallery;
     SkinnedMeshRenderer skin;
@@ -38,9 +37,7 @@ public class ValidationTests : IDisposable
     int Run(string arguments, object input = null)
     {
         if (input != null) File.WriteAllText(Path.Combine(dir, "in.json"), JsonUtility.ToJson(input));
-        var player = Process.Start(new ProcessStartInfo("dotnet", $"Player/bin/Debug/net10.0/Player.dll production {arguments} {dir}/in.json -validationOutput {dir}/v.json") { WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true });
-        player.StandardOutput.ReadToEnd(); player.WaitForExit();
-        return player.ExitCode;
+        return Start.Run($"production {arguments} {dir}/in.json -validationOutput {dir}/v.json").code;
     }
     T Report<T>() => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(dir, "v.json")));
     string Text(string file) => File.ReadAllText(Path.Combine(dir, file));

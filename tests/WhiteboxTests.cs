@@ -1,25 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class WhiteboxTests : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(Application.dataPath, "..", ".."));
     CatWhiteboxClient client;
     CatPresentationBridge bridge;
 
     public void Dispose() => EngineLoop.Reset();
 
-    static void Until(Func<bool> done, double seconds = 30)
-    {
-        var end = DateTime.Now.AddSeconds(seconds);
-        while (!done()) { Assert.True(DateTime.Now < end, "timed out"); EngineLoop.Frame(); }
-    }
 
     void Open(string scenario)
     {
@@ -159,7 +153,7 @@ public class WhiteboxTests : IDisposable
     [Fact]
     public void WhiteboxValidationPassesEndToEnd()
     {
-        var player = Process.Start(new ProcessStartInfo("dotnet", "Player/bin/Debug/net10.0/Player.dll whitebox-validation") { WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true });
+        var player = Player("whitebox-validation");
         var output = new List<string>();
         var run = Task.Run(() => { string line; while ((line = player.StandardOutput.ReadLine()) != null) { output.Add(line); if (line.StartsWith("WHITEBOX_RUNTIME_RESULT")) player.StandardInput.WriteLine("quit"); } });
         if (!run.Wait(TimeSpan.FromSeconds(150))) player.Kill(true);
