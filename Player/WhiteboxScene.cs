@@ -35,8 +35,8 @@ public static class WhiteboxScene
         Part("Skull", head, Sphere, 0, 0, 0, .3f, .28f, .28f);
         var leftEar = Part("LeftEar", head, Cube, -.09f, .15f, 0, .07f, .12f, .03f);
         var rightEar = Part("RightEar", head, Cube, .09f, .15f, 0, .07f, .12f, .03f);
-        var leftEye = Part("LeftEye", head, Sphere, -.07f, .03f, -.13f);
-        var rightEye = Part("RightEye", head, Sphere, .07f, .03f, -.13f);
+        var leftEye = Part("LeftEye", head, Sphere, -.07f, .03f, -.13f, .06f, .07f, .035f);
+        var rightEye = Part("RightEye", head, Sphere, .07f, .03f, -.13f, .06f, .07f, .035f);
         var mouth = Part("Mouth", head, Cube, 0, -.07f, -.14f, .08f, .02f, .02f);
         var tongue = Part("Tongue", head, Cube, 0, -.1f, -.14f, .04f, .01f, .06f);
         var hand = Part("TouchHand", cat, Sphere, 0, .6f, 0, .12f, .05f, .16f);

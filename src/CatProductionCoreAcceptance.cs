@@ -42,7 +42,7 @@ public sealed class CatProductionCoreAcceptance : MonoBehaviour
             result.startWorkingSetBytes = process.WorkingSet64; result.startProcessHandles = process.HandleCount;
         }
         if (!client) client = GetComponent<CatProductionCoreClient>();
-        if (!client) { failures.Add("Missing Core client"); Finish(); yield break; }
+        if (!client) { failures.Add("Missing Core client"); Finish(); Application.Quit(1); yield break; }
         output = CatProductionGallery.Argument("-evidenceOutput", Path.Combine(Application.persistentDataPath, "CatProduction", "Acceptance"));
         Directory.CreateDirectory(output);
         stopRequestFile = CatProductionGallery.Argument("-acceptanceStopFile", "");
@@ -53,7 +53,7 @@ public sealed class CatProductionCoreAcceptance : MonoBehaviour
         QualitySettings.vSyncCount = 0; Application.targetFrameRate = result.targetFps;
         float timeout = Time.realtimeSinceStartup + 20f;
         while (!client.Connected && Time.realtimeSinceStartup < timeout) yield return null;
-        if (!client.Connected) { failures.Add("Core launch/connect timeout: " + client.Error); Finish(); yield break; }
+        if (!client.Connected) { failures.Add("Core launch/connect timeout: " + client.Error); Finish(); Application.Quit(1); yield break; }
         bool soak = CatProductionLauncher.HasArgument("-soakCore");
         bool petLayers = CatProductionLauncher.HasArgument("-verifyPetLayers");
         bool faceOwnership = CatProductionLauncher.HasArgument("-verifyFaceOwnership");

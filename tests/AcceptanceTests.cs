@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -70,6 +71,17 @@ public class AcceptanceTests : IDisposable
         Assert.Equal("INTERRUPTED", (string)report["status"]);
         Assert.True((int)report["actualMeshSamples"] > 0);
         Assert.Contains("INTERRUPTED_BY_STOP_REQUEST", Texts(report["failures"]));
+    }
+
+    [Fact]
+    public void ValidateCoreQuitsWithAFailureWhenTheCoreNeverConnects()
+    {
+        // Something that is not the bridge holds its port and answers no Core frame.
+        using var other = new HttpListener { Prefixes = { "http://127.0.0.1:43127/" } };
+        other.Start();
+        Task.Run(() => { while (other.IsListening) { var c = other.GetContext(); using (c.Response) c.Response.OutputStream.Write("{}"u8); } });
+        Assert.Equal(1, Run("-validateCore", "wait 40\nquit\n").code);
+        Assert.Contains("Core launch/connect timeout", Texts(Report("core-runtime-30fps-failed.json")["failures"])[0]);
     }
 
     [Fact]
