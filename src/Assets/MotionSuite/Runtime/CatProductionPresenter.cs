@@ -478,8 +478,7 @@ public sealed class CatProductionPresenter : MonoBehaviour
         }
         if (phase == "Travel")
         {
-            float elapsed = Mathf.Clamp01(frame.travelProgress) * travelDuration;
-            ResumeNavigation(elapsed);
+            ResumeNavigation(Mathf.Clamp01(frame.travelProgress) * travelDuration);
         }
         else if (pendingCue != null) SelectCue(pendingCue.type, Mathf.Max(0f, frame.time - pendingCue.time), 0f);
         else
@@ -508,11 +507,11 @@ public sealed class CatProductionPresenter : MonoBehaviour
             case "GoalStarted": ResetToyMotion(); finishingBowlTurn = false; afterBowlTurnHold = null;
                 if (!animate && CurrentGoal == "Idle" && e.goalType != "Idle") { float idleElapsed = e.time - idleCoreAt; Posture = idleElapsed >= 34 ? "stand" : idleElapsed >= 22 ? "lie" : idleElapsed >= 10 ? "sit" : Posture; }
                 CurrentGoal = e.goalType; CurrentSemantic = "Idle"; idleStage = 0; idleStageAt = Time.time; idleStretchDone = false; if (awaitedClip != "IdleStand" && awaitedClip != "IdleSit" && awaitedClip != "IdleLie") awaitedClip = null; if (CurrentGoal == "Idle") idleCoreAt = e.time; facePlayer = false; if (animate && CurrentGoal == "Idle" && !sleeping && nextBody == null) { idleStage = Posture == "lie" ? 2 : Posture == "sit" ? 1 : 0; idleStageAt = Time.time - (idleStage == 2 ? 22 : idleStage == 1 ? 10 : 0); PlayBody(Posture == "lie" ? "IdleLie" : Posture == "sit" ? "IdleSit" : "Idle_Stand", true, 0.2f); } break;
-            case "PhaseChanged": phase = e.phase; if (e.phase == "Prepare") lastPrepareCoreAt = e.time; if (animate && e.phase == "Prepare" && CurrentGoal != "Idle" && CurrentGoal != "Groom" && !sleeping && (Posture == "lie" || Posture == "sit")) { bool rising0 = Normalize(CurrentClip) == "risefromlie" || Normalize(CurrentClip) == "risefromsit"; if (!rising0) PlayBody(Posture == "lie" ? "Rise_Stand" : "RiseFromSit", false, 0f); nextBody = null; body[active].SetSpeed(1.25); MaximumPlaybackSpeed = Mathf.Max(MaximumPlaybackSpeed, 1.25f); preparingRise = true; }
+            case "PhaseChanged": phase = e.phase; if (e.phase == "Prepare") lastPrepareCoreAt = e.time; if (animate && e.phase == "Prepare" && CurrentGoal != "Idle" && CurrentGoal != "Groom" && !sleeping && (Posture == "lie" || Posture == "sit")) { bool rising = Normalize(CurrentClip) == "risefromlie" || Normalize(CurrentClip) == "risefromsit"; if (!rising) PlayBody(Posture == "lie" ? "Rise_Stand" : "RiseFromSit", false, 0f); nextBody = null; body[active].SetSpeed(1.25); MaximumPlaybackSpeed = Mathf.Max(MaximumPlaybackSpeed, 1.25f); preparingRise = true; }
                 else if (animate && e.phase == "Prepare" && !sleeping && !preparingRise && Posture == "stand" && !turnActive && CurrentGoal != "Groom" && Mathf.Abs(Vector3.SignedAngle(motionRoot.right, ViewerHorizontalDirection(), Vector3.up)) < 22.5f) { float yaw = Vector3.SignedAngle(motionRoot.right, initialRotation * Vector3.right, Vector3.up); QueueRootTurn(yaw); afterTurnCue = null; deferredTurnBody = "Idle_Stand"; deferredTurnLoop = true; deferredTurnFade = 0f; deferredTurnFollowing = null; }
                 if (animate && e.phase == "Recover") {
-                    bool pettingGoal = (CurrentGoal == "Eat" || CurrentGoal == "Drink") && (CurrentSemantic == "Wait" || CurrentSemantic == "LookAtPlayer" || CurrentSemantic == "Inspect" || CurrentSemantic == "Sniff");
-                    if (pettingGoal) PlayBody("Idle_Stand", true, 0f);
+                    bool feedingNotStarted = (CurrentGoal == "Eat" || CurrentGoal == "Drink") && (CurrentSemantic == "Wait" || CurrentSemantic == "LookAtPlayer" || CurrentSemantic == "Inspect" || CurrentSemantic == "Sniff");
+                    if (feedingNotStarted) PlayBody("Idle_Stand", true, 0f);
                     else if (CurrentGoal == "Eat" || CurrentGoal == "Drink") BeginFeedingExit(CurrentGoal);
                     else if (CurrentGoal == "UseLitter") PlayBody("LitterExit", false, 0.15f, "Idle_Stand");
                     else if (CurrentGoal == "Groom") { string suffix = Posture == "lie" ? "Lie" : Posture == "sit" ? "Sit" : ""; PlayBody("GroomExit" + suffix, false, 0.15f, Posture == "lie" ? "IdleLie" : Posture == "sit" ? "IdleSit" : "Idle_Stand"); }
@@ -546,11 +545,11 @@ public sealed class CatProductionPresenter : MonoBehaviour
             default:
                 if (IsBodyCue(e.type))
                 {
-                    bool repeatedFingerCue = e.type == CurrentSemantic;
+                    bool repeatedCue = e.type == CurrentSemantic;
                     CurrentSemantic = e.type;
                     if (e.type == "Lie" || e.type == "Sleep") sleeping = true;
                     if (e.type == "Wake") sleeping = false;
-                    if (animate && (!repeatedFingerCue || (e.type != "Eat" && e.type != "Drink"))) SelectCue(e.type, 0f, 0.2f);
+                    if (animate && (!repeatedCue || (e.type != "Eat" && e.type != "Drink"))) SelectCue(e.type, 0f, 0.2f);
                     // Complete an unopened seated/lying start without relying on a specific destination transition.
                     if (e.type == "Lie" || e.type == "Sleep") Posture = "lie";
                 }
@@ -595,7 +594,7 @@ public sealed class CatProductionPresenter : MonoBehaviour
             : semantic == "UseLitter" ? "Litter_Hold"
             : semantic == "Groom" ? (Posture == "lie" ? "GroomLoopLie" : Posture == "sit" ? "GroomLoopSit" : "Groom_Loop")
             : semantic == "Play" ? "Play_Paw" : null;
-        // A just-in-time finger snapshot may contain the accepted GoalStarted, body cue and service arrival
+        // A just-in-time snapshot may contain the accepted GoalStarted, body cue and service arrival
         // in one frame. Re-treating the current service pose as a fresh arrival would sit every time.
         if (canonical != null)
         {
@@ -610,12 +609,12 @@ public sealed class CatProductionPresenter : MonoBehaviour
             case "Eat": case "Drink":
                 if (Posture == "stand" && motionRoot && Mathf.Abs(Vector3.SignedAngle(motionRoot.right, navigationHeading * Vector3.right, Vector3.up)) >= 22.5f)
                 {
-                    int turns0 = Mathf.RoundToInt(Vector3.SignedAngle(motionRoot.right, navigationHeading * Vector3.right, Vector3.up) / 45f);
-                    if (Mathf.Abs(turns0) > 2) ValidationFailures.Add("BOWL_RETURN_TURN_BUDGET:" + turns0);
+                    int turns = Mathf.RoundToInt(Vector3.SignedAngle(motionRoot.right, navigationHeading * Vector3.right, Vector3.up) / 45f);
+                    if (Mathf.Abs(turns) > 2) ValidationFailures.Add("BOWL_RETURN_TURN_BUDGET:" + turns);
                     afterBowlTurnHold = semantic == "Eat" ? "Eat_Loop" : "Drink_Loop";
                     finishingBowlTurn = true; afterTurnCue = null; deferredTurnBody = null;
                     turnSegments.Clear();
-                    for (int i = 0; i < Mathf.Abs(turns0); i++) turnSegments.Enqueue(turns0 < 0 ? -45f : 45f);
+                    for (int i = 0; i < Mathf.Abs(turns); i++) turnSegments.Enqueue(turns < 0 ? -45f : 45f);
                     StartTurnSegment();
                     break;
                 }
@@ -724,8 +723,8 @@ public sealed class CatProductionPresenter : MonoBehaviour
             plannedTurn = Vector3.SignedAngle(turningHeading * Vector3.right, initialRotation * Vector3.right, Vector3.up);
         if (e.targetType == "Explore")
         {
-            System.Random local = new System.Random((Frame != null ? Frame.seed : 12345) ^ e.eventId ^ 277105);
-            float direction = local.Next(2) == 0 ? -45f : 45f;
+            System.Random exploreRandom = new System.Random((Frame != null ? Frame.seed : 12345) ^ e.eventId ^ 277105);
+            float direction = exploreRandom.Next(2) == 0 ? -45f : 45f;
             float afterViewerAlign = viewerAngle - plannedTurn;
             if (Mathf.Abs(afterViewerAlign - direction) > 90f) direction = -direction;
             plannedTurn += direction;
@@ -831,8 +830,7 @@ public sealed class CatProductionPresenter : MonoBehaviour
         remainingWalkCycles = plannedWalkCycles;
         if (elapsed < navigationRiseSeconds)
         {
-            AnimationClip restored = Resolve(navigationRiseClip);
-            PlayBody(navigationRiseClip, false, 0f, null, restored.length - (navigationRiseSeconds - elapsed) * 1.25f);
+            PlayBody(navigationRiseClip, false, 0f, null, Resolve(navigationRiseClip).length - (navigationRiseSeconds - elapsed) * 1.25f);
             body[active].SetSpeed(1.25); preparingRise = true; navigationWaitingRise = true;
             turnSegments.Clear(); foreach (float turn in navigationRestoreTurns) turnSegments.Enqueue(turn); plannedTurn = 0f;
             return;
@@ -1182,26 +1180,26 @@ public sealed class CatProductionPresenter : MonoBehaviour
         if (Time.time >= nextMicroAt)
         {
             nextMicroAt = Time.time + 4f + (float)presentationRandom.NextDouble() * 5f;
-            string micro = new[] { "EarLeft", "EarRight", "TailCurl" }[presentationRandom.Next(3)];
-            AnimationClip c = Array.Find(microClips ?? System.Array.Empty<AnimationClip>(), value => value && value.name == "MicroBoneOnly_" + micro);
+            string microName = new[] { "EarLeft", "EarRight", "TailCurl" }[presentationRandom.Next(3)];
+            AnimationClip c = Array.Find(microClips ?? System.Array.Empty<AnimationClip>(), value => value && value.name == "MicroBoneOnly_" + microName);
             if (!c)
             {
-                string missingMicro = "MISSING_MECHANISM_CLIP:MicroBoneOnly_" + micro;
+                string missingMicro = "MISSING_MECHANISM_CLIP:MicroBoneOnly_" + microName;
                 if (!ValidationFailures.Contains(missingMicro)) ValidationFailures.Add(missingMicro);
                 return;
             }
-            if (this.micro.IsValid()) { graph.Disconnect(layerMixer, 2); graph.DestroyPlayable(this.micro); }
-            this.micro = AnimationClipPlayable.Create(graph, c); this.micro.SetApplyFootIK(false); this.micro.SetDuration(c.length);
-            graph.Connect(this.micro, 0, layerMixer, 2);
+            if (micro.IsValid()) { graph.Disconnect(layerMixer, 2); graph.DestroyPlayable(micro); }
+            micro = AnimationClipPlayable.Create(graph, c); micro.SetApplyFootIK(false); micro.SetDuration(c.length);
+            graph.Connect(micro, 0, layerMixer, 2);
             AvatarMask mask = CreateAnimatorRelativeMask();
             for (int transformIndex = 0; transformIndex < mask.transformCount; transformIndex++)
             {
                 string p = mask.GetTransformPath(transformIndex).ToLowerInvariant();
-                mask.SetTransformActive(transformIndex, micro == "TailCurl" ? p.Contains("tail") : p.Contains("ear"));
+                mask.SetTransformActive(transformIndex, microName == "TailCurl" ? p.Contains("tail") : p.Contains("ear"));
             }
             layerMixer.SetLayerMaskFromAvatarMask(2, mask); UnityEngine.Object.Destroy(mask); microUntil = Time.time + c.length;
         }
-        layerMixer.SetInputWeight(2, microUntil > Time.time ? Mathf.Min(Mathf.Clamp01((microUntil - Time.time) / 0.15f), Mathf.Clamp01((float)this.micro.GetTime() / 0.15f)) : 0);
+        layerMixer.SetInputWeight(2, microUntil > Time.time ? Mathf.Min(Mathf.Clamp01((microUntil - Time.time) / 0.15f), Mathf.Clamp01((float)micro.GetTime() / 0.15f)) : 0);
     }
 
     private void CreateRubDialogue()
@@ -1240,14 +1238,14 @@ public sealed class CatProductionPresenter : MonoBehaviour
         if (nextBody != null && body[active].IsValid() && body[active].GetTime() >= body[active].GetAnimationClip().length - .001)
         {
             string following = nextBody; nextBody = null;
-            string rise = following == "Rise_Stand" || following == "LitterExit" || following == "PlayRecover" ? "Idle_Stand" : following == "Play_Paw" ? "PlayRecover" : following == "Look_Player" ? "Wait_Stand" : null;
+            string afterFollowing = following == "Rise_Stand" || following == "LitterExit" || following == "PlayRecover" ? "Idle_Stand" : following == "Play_Paw" ? "PlayRecover" : following == "Look_Player" ? "Wait_Stand" : null;
             // A direct cue changes walk stage after WalkStart's exact interval.
-            if (following == "Walk_Start") rise = "Walk_Loop";
-            bool yieldsCaptureClock = following == "Idle_Stand" || following == "IdleSit" || following == "IdleLie" || following == "Sleep_Hold" || following == "Walk_Loop" || following == "Eat_Loop" || following == "Drink_Loop" || following == "Groom_Loop" || following == "GroomLoopLie" || following == "GroomLoopSit" || following == "Litter_Hold" || following == "Wait_Stand";
+            if (following == "Walk_Start") afterFollowing = "Walk_Loop";
+            bool followingLoops = following == "Idle_Stand" || following == "IdleSit" || following == "IdleLie" || following == "Sleep_Hold" || following == "Walk_Loop" || following == "Eat_Loop" || following == "Drink_Loop" || following == "Groom_Loop" || following == "GroomLoopLie" || following == "GroomLoopSit" || following == "Litter_Hold" || following == "Wait_Stand";
             // A sustained working/petting state is a hold and starts without a crossfade.
             bool idleHold = following == "Idle_Stand" || following == "IdleSit" || following == "IdleLie" || following == "Sleep_Hold";
-            bool feedingHold = following == "Eat_Loop" || following == "Drink_Loop" || following == "Groom_Loop" || following == "GroomLoopSit" || following == "GroomLoopLie" || following == "Play_Paw";
-            PlayBody(following, yieldsCaptureClock, idleHold || feedingHold ? 0f : 0.15f, rise);
+            bool workingHold = following == "Eat_Loop" || following == "Drink_Loop" || following == "Groom_Loop" || following == "GroomLoopSit" || following == "GroomLoopLie" || following == "Play_Paw";
+            PlayBody(following, followingLoops, idleHold || workingHold ? 0f : 0.15f, afterFollowing);
         }
         if (CurrentGoal == "Idle" && phase == "Interact" && !sleeping && !traveling)
         {
