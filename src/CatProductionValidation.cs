@@ -286,16 +286,16 @@ public sealed class CatProductionValidation : MonoBehaviour
                 try
                 {
                     graph.SetTimeUpdateMode(DirectorUpdateMode.Manual);
-                    var clip = AnimationClipPlayable.Create(graph, assets.clips[index]);
-                    clip.SetApplyFootIK(false); clip.SetApplyPlayableIK(false);
+                    var playable = AnimationClipPlayable.Create(graph, assets.clips[index]);
+                    playable.SetApplyFootIK(false); playable.SetApplyPlayableIK(false);
                     var outputPlayable = AnimationPlayableOutput.Create(graph, "Actual skin/morph sample", gallery.Animator);
-                    outputPlayable.SetSourcePlayable(clip);
-                    clip.SetSpeed(0); clip.SetTime(sample.time); graph.Play(); graph.Evaluate(0f);
+                    outputPlayable.SetSourcePlayable(playable);
+                    playable.SetSpeed(0); playable.SetTime(sample.time); graph.Play(); graph.Evaluate(0f);
                     if (preRender) gallery.view.Render();
                     var report = new SampleResult
                     {
                         clip = sample.clip, time = sample.time, status = "TECH_PASS",
-                        actualPlayableTime = clip.GetTime()
+                        actualPlayableTime = playable.GetTime()
                     };
                     report.actualLocalNodes = new NodePose[nodeTransforms.Length];
                     for (int i = 0; i < nodeTransforms.Length; i++)
@@ -389,7 +389,7 @@ public sealed class CatProductionValidation : MonoBehaviour
     private static string RelativePath(Transform node, Transform root)
     {
         if (ReferenceEquals(node, root)) return "";
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         for (var current = node; current && !ReferenceEquals(current, root); current = current.parent) parts.Insert(0, current.name);
         return string.Join("/", parts);
     }
@@ -471,15 +471,15 @@ public sealed class CatProductionValidation : MonoBehaviour
                     playableOutput.SetSourcePlayable(playable); graph.Play();
                     Action<float> sampleTime = delegate(float time)
                     {
-                        float sampleTime2 = assets.clipInfo[index].loop ? Mathf.Repeat(time, assets.clipInfo[index].duration) : Mathf.Min(time, assets.clipInfo[index].duration);
-                        playable.SetTime(sampleTime2); graph.Evaluate();
+                        float clipTime = assets.clipInfo[index].loop ? Mathf.Repeat(time, assets.clipInfo[index].duration) : Mathf.Min(time, assets.clipInfo[index].duration);
+                        playable.SetTime(clipTime); graph.Evaluate();
                         if (test.rootMode == "walk") gallery.motionRoot.position = rootPosition + rootRotation * Vector3.right * (test.rootSpeedMetersPerSecond * time);
                         else if (test.rootMode == "profile") gallery.motionRoot.position = rootPosition + rootRotation * Vector3.right * CatProductionGallery.LocomotionDisplacement(test.clip, time);
                         else gallery.motionRoot.position = rootPosition;
-                        gallery.motionRoot.rotation = rootRotation * (test.rootMode == "turn" ? Quaternion.Euler(0, CatProductionGallery.TurnYaw(test.clip, sampleTime2), 0) : Quaternion.identity);
+                        gallery.motionRoot.rotation = rootRotation * (test.rootMode == "turn" ? Quaternion.Euler(0, CatProductionGallery.TurnYaw(test.clip, clipTime), 0) : Quaternion.identity);
                     };
-                    var feetMap = new Dictionary<string, ContactFloorResult>(StringComparer.Ordinal);
-                    foreach (var foot in spec.feet) feetMap.Add(foot.name, new ContactFloorResult { foot = foot.name, status = "TECH_PASS", taggedVertices = foot.vertices.Length });
+                    var floorResults = new Dictionary<string, ContactFloorResult>(StringComparer.Ordinal);
+                    foreach (var foot in spec.feet) floorResults.Add(foot.name, new ContactFloorResult { foot = foot.name, status = "TECH_PASS", taggedVertices = foot.vertices.Length });
                     // Sample every tagged sole vertex on every frame and at each window boundary.
                     // Support windows separately gate drift; feet outside them must still stay
                     // above the floor.
@@ -500,7 +500,7 @@ public sealed class CatProductionValidation : MonoBehaviour
                             {
                                 skins[foot.mesh].BakeMesh(baked); vertices = baked.vertices; meshCache.Add(foot.mesh, vertices);
                             }
-                            var floorResult = feetMap[foot.name];
+                            var floorResult = floorResults[foot.name];
                             foreach (int vertex in foot.vertices)
                             {
                                 var point = skins[foot.mesh].transform.TransformPoint(vertices[vertex]);
@@ -519,7 +519,7 @@ public sealed class CatProductionValidation : MonoBehaviour
                     var floorList = new List<ContactFloorResult>();
                     foreach (var foot in spec.feet)
                     {
-                        var floorResult = feetMap[foot.name];
+                        var floorResult = floorResults[foot.name];
                         if (floorResult.maxPenetrationMeters > spec.penetrationToleranceMeters) { floorResult.status = "FAIL"; caseResult.status = "FAIL"; all = false; }
                         result.maxPenetrationMeters = Mathf.Max(result.maxPenetrationMeters, floorResult.maxPenetrationMeters);
                         floorList.Add(floorResult);
@@ -541,24 +541,24 @@ public sealed class CatProductionValidation : MonoBehaviour
                         {
                             sampleTime(time);
                             var skin = skins[foot.mesh]; skin.BakeMesh(baked); var vertices = baked.vertices;
-                            var worldAtom = Vector3.zero;
+                            var centroid = Vector3.zero;
                             for (int i = 0; i < foot.vertices.Length; i++)
                             {
                                 int vertex = foot.vertices[i];
                                 var point = skin.transform.TransformPoint(vertices[vertex]);
                                 if (float.IsNaN(point.x) || float.IsNaN(point.y) || float.IsNaN(point.z) || float.IsInfinity(point.x) || float.IsInfinity(point.y) || float.IsInfinity(point.z))
                                     throw new InvalidOperationException("Non-finite actual contact vertex.");
-                                worldAtom += point;
+                                centroid += point;
                                 wr.maxPenetrationMeters = Mathf.Max(wr.maxPenetrationMeters, spec.floorMeters - point.y);
                                 if (wr.samples == 0) reference[i] = point;
                                 float drift = (point - reference[i]).magnitude;
                                 if (drift > wr.maxDriftMeters)
                                 { wr.maxDriftMeters = drift; wr.worstVertex = vertex; wr.worstVertexReference = reference[i]; wr.worstVertexActual = point; wr.worstDriftTime = time; }
                             }
-                            worldAtom /= foot.vertices.Length;
-                            if (wr.samples == 0) wr.referenceAnchor = worldAtom;
-                            float centroid = (worldAtom - wr.referenceAnchor).magnitude;
-                            if (centroid > wr.maxCentroidDriftMeters) { wr.maxCentroidDriftMeters = centroid; wr.worstAnchor = worldAtom; }
+                            centroid /= foot.vertices.Length;
+                            if (wr.samples == 0) wr.referenceAnchor = centroid;
+                            float centroidDrift = (centroid - wr.referenceAnchor).magnitude;
+                            if (centroidDrift > wr.maxCentroidDriftMeters) { wr.maxCentroidDriftMeters = centroidDrift; wr.worstAnchor = centroid; }
                             wr.samples++; result.comparedFootSamples++;
                         }
                         wr.maxDriftFootLengthRatio = wr.maxDriftMeters / foot.footLengthMeters;
@@ -775,8 +775,7 @@ public sealed class CatProductionValidation : MonoBehaviour
             presenter.RubTarget ? presenter.RubTarget.gameObject : null })
         {
             if (!root || !root.activeInHierarchy) continue;
-            var filters = root.GetComponentsInChildren<MeshFilter>();
-            foreach (var filter in filters)
+            foreach (var filter in root.GetComponentsInChildren<MeshFilter>())
             {
                 var mesh = filter.sharedMesh; if (!mesh) continue;
                 var local = mesh.vertices; var wv = new Vector3[local.Length];
@@ -904,8 +903,8 @@ public sealed class CatProductionValidation : MonoBehaviour
             for (int axis = 0; axis < 3; axis++)
                 if (Mathf.Min(Mathf.Abs(vertex[axis] - bounds.min[axis]), Mathf.Abs(vertex[axis] - bounds.max[axis])) > 0.000001f)
                     throw new InvalidOperationException("Box mesh has a non-corner vertex; bounds are not an exact solid.");
-        var local = filter.transform.localToWorldMatrix;
-        Vector3 x = local.GetColumn(0); Vector3 y = local.GetColumn(1); Vector3 z = local.GetColumn(2);
+        var localToWorld = filter.transform.localToWorldMatrix;
+        Vector3 x = localToWorld.GetColumn(0); Vector3 y = localToWorld.GetColumn(1); Vector3 z = localToWorld.GetColumn(2);
         if (x.magnitude <= 0 || y.magnitude <= 0 || z.magnitude <= 0 ||
             Mathf.Abs(Vector3.Dot(x.normalized, y.normalized)) > 0.00001f ||
             Mathf.Abs(Vector3.Dot(x.normalized, z.normalized)) > 0.00001f ||
@@ -913,7 +912,7 @@ public sealed class CatProductionValidation : MonoBehaviour
             throw new InvalidOperationException("Primitive-box transform is singular or sheared; exact OBB validation is unsupported.");
         return new PrimitiveBox {
             name = filter.name + "_" + filter.transform.GetSiblingIndex(),
-            min = bounds.min, max = bounds.max, localToWorld = local, worldToLocal = local.inverse,
+            min = bounds.min, max = bounds.max, localToWorld = localToWorld, worldToLocal = localToWorld.inverse,
             axisMeters = new Vector3(x.magnitude, y.magnitude, z.magnitude)
         };
     }
@@ -1005,10 +1004,10 @@ public sealed class CatProductionValidation : MonoBehaviour
                         for (int m = 0; m < skins.Length; m++)
                         {
                             skins[m].BakeMesh(baked); var vertices = baked.vertices;
-                            var local = skins[m].transform.localToWorldMatrix;
+                            var localToWorld = skins[m].transform.localToWorldMatrix;
                             for (int v = 0; v < vertices.Length; v++)
                             {
-                                var world = local.MultiplyPoint3x4(vertices[v]); vertices[v] = world;
+                                var world = localToWorld.MultiplyPoint3x4(vertices[v]); vertices[v] = world;
                                 for (int b = 0; b < boxes.Count; b++)
                                 {
                                     var evidence = results[b]; evidence.comparedVertices++;
