@@ -135,7 +135,7 @@ public sealed class CatProductionCoreAcceptance : MonoBehaviour
     {
         observedScenario=envelope.scenario;
         if(!scenarioEvents.TryGetValue(envelope.scenario,out var scenarioEventSet)){scenarioEventSet=new HashSet<string>();scenarioEvents[envelope.scenario]=scenarioEventSet;}
-        foreach (CatEvent day in envelope.frame.events ?? Array.Empty<CatEvent>()) {events.Add(day.type);scenarioEventSet.Add(day.type);scenarioEventSet.Add(day.type+":"+day.goalType);if(day.type=="PhaseChanged"){scenarioEventSet.Add(day.type+":"+day.goalType+":"+day.phase);}if(day.type=="ItemHide")scenarioEventSet.Add("ItemHide:"+day.itemType);}
+        foreach (CatEvent e in envelope.frame.events ?? Array.Empty<CatEvent>()) {events.Add(e.type);scenarioEventSet.Add(e.type);scenarioEventSet.Add(e.type+":"+e.goalType);if(e.type=="PhaseChanged"){scenarioEventSet.Add(e.type+":"+e.goalType+":"+e.phase);}if(e.type=="ItemHide")scenarioEventSet.Add("ItemHide:"+e.itemType);}
         if (client.presenter && !string.IsNullOrEmpty(client.presenter.CurrentClip)) played.Add(client.presenter.CurrentClip);
         if (client.presenter && !string.IsNullOrEmpty(client.presenter.CurrentOverlayClip)) played.Add(client.presenter.CurrentOverlayClip);
         if(!scenarioClips.TryGetValue(envelope.scenario,out var scenarioClipSet)){scenarioClipSet=new HashSet<string>();scenarioClips[envelope.scenario]=scenarioClipSet;}
