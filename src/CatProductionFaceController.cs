@@ -37,7 +37,7 @@ public sealed class CatProductionFaceController : MonoBehaviour {
         actor = rig.transform; library = source;
         int count = source.bindings.Length;
         separateUpperLids = false;
-        foreach (UnityEngine.SkinnedMeshRenderer candidate in rig.GetComponentsInChildren<UnityEngine.SkinnedMeshRenderer>())
+        foreach (SkinnedMeshRenderer candidate in rig.GetComponentsInChildren<SkinnedMeshRenderer>())
             if (candidate.name.IndexOf("Upper", StringComparison.Ordinal) >= 0 &&
                 (candidate.sharedMesh.GetBlendShapeIndex("Blink_L") >= 0 ||
                  candidate.sharedMesh.GetBlendShapeIndex("Blink_R") >= 0))
@@ -143,8 +143,8 @@ public sealed class CatProductionFaceController : MonoBehaviour {
                 float requested = shape.EndsWith("_L", StringComparison.Ordinal) ? left : right;
                 if (auxiliary) {
                     if (shape.StartsWith("BlinkArc", StringComparison.Ordinal)) {
-                        int value_arc = Int32.Parse(shape.Substring(8, shape.IndexOf('_') - 8));
-                        value = 100f * Mathf.Max(0f, 1f - Mathf.Abs(requested - value_arc / 100f) / 0.25f);
+                        int arc = Int32.Parse(shape.Substring(8, shape.IndexOf('_') - 8));
+                        value = 100f * Mathf.Max(0f, 1f - Mathf.Abs(requested - arc / 100f) / 0.25f);
                     } else if (shape.StartsWith("Blink_", StringComparison.Ordinal)) {
                         float visible = target.skin.name.IndexOf("Crease", StringComparison.Ordinal) >= 0
                             ? Smooth((requested - 0.88f) / 0.12f) : requested;

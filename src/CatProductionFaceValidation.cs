@@ -97,15 +97,15 @@ public sealed class CatProductionFaceValidation : MonoBehaviour
         {
             var playable = AnimationClipPlayable.Create(graph, clip); playable.SetApplyFootIK(false);
             playable.SetSpeed(0); output.SetSourcePlayable(playable);
-            float face = 0, bone = 0, angle = 0, normal = 0;
+            float faceError = 0, boneError = 0, angleError = 0, normalError = 0;
             foreach (float fraction in new[] { .13f, .47f, .79f })
             {
                 float value = clip.length * fraction;
                 playable.SetTime(value); graph.Evaluate(0);
-                this.face.RestoreAuthored(); gallery.Play(clip.name, value, 0);
+                face.RestoreAuthored(); gallery.Play(clip.name, value, 0);
                 for (int k = 0; k < actorSkins.Length; k++) {
                     var a = actorSkins[k]; var b = sourceSkins[k];
-                    for (int s = 0; s < a.sharedMesh.blendShapeCount; s++) face = Mathf.Max(face, Mathf.Abs(a.GetBlendShapeWeight(s)-b.GetBlendShapeWeight(s)));
+                    for (int s = 0; s < a.sharedMesh.blendShapeCount; s++) faceError = Mathf.Max(faceError, Mathf.Abs(a.GetBlendShapeWeight(s)-b.GetBlendShapeWeight(s)));
                     if (a.sharedMesh.GetBlendShapeIndex("Blink_L") >= 0 || a.sharedMesh.GetBlendShapeIndex("Blink_R") >= 0)
                     {
                         var am = new Mesh(); var bm = new Mesh(); a.BakeMesh(am); b.BakeMesh(bm);
@@ -116,21 +116,21 @@ public sealed class CatProductionFaceValidation : MonoBehaviour
                             a.sharedMesh.GetBlendShapeFrameVertices(shape, 0, scratch, null, null);
                             for (int v = 0; v < scratch.Length; v++) eyeMask[v] |= scratch[v].sqrMagnitude > 1e-18f;
                         }
-                        for (int v = 0; v < an.Length; v++) if (eyeMask[v]) normal = Mathf.Max(normal, Vector3.Distance(an[v], bn[v]));
+                        for (int v = 0; v < an.Length; v++) if (eyeMask[v]) normalError = Mathf.Max(normalError, Vector3.Distance(an[v], bn[v]));
                         UnityEngine.Object.Destroy(am); UnityEngine.Object.Destroy(bm);
                     }
                 }
-                foreach (var binding in this.face.library.bindings) if (!binding.shape && binding.property == "m_LocalPosition.x")
+                foreach (var binding in face.library.bindings) if (!binding.shape && binding.property == "m_LocalPosition.x")
                 {
                     var oracle = gallery.actor.transform.Find(binding.path); var reconstructed = source.transform.Find(binding.path);
-                    bone = Mathf.Max(bone, Vector3.Distance(oracle.localPosition, reconstructed.localPosition));
-                    angle = Mathf.Max(angle, Quaternion.Angle(oracle.localRotation, reconstructed.localRotation));
+                    boneError = Mathf.Max(boneError, Vector3.Distance(oracle.localPosition, reconstructed.localPosition));
+                    angleError = Mathf.Max(angleError, Quaternion.Angle(oracle.localRotation, reconstructed.localRotation));
                 }
             }
-            Assert(clip.name+" authored face weights", 0, face, .002f);
-            Assert(clip.name+" eye/tongue position", 0, bone, .000002f);
-            Assert(clip.name+" eye/tongue rotation", 0, angle, .06f);
-            Assert(clip.name+" reconstructed lid normals", 0, normal, .001f);
+            Assert(clip.name+" authored face weights", 0, faceError, .002f);
+            Assert(clip.name+" eye/tongue position", 0, boneError, .000002f);
+            Assert(clip.name+" eye/tongue rotation", 0, angleError, .06f);
+            Assert(clip.name+" reconstructed lid normals", 0, normalError, .001f);
             graph.DestroyPlayable(playable);
         }
         graph.Destroy(); UnityEngine.Object.Destroy(source);

@@ -189,15 +189,15 @@ public class ToonSampleRunner : MonoBehaviour
         view.orthographicSize = 0.135f;
         SetView(35f);
 
-        Mesh rest = new Mesh();
-        skin.BakeMesh(rest);
-        Vector3[] restPoints = rest.vertices;
-        Destroy(rest);
+        Mesh restMesh = new Mesh();
+        skin.BakeMesh(restMesh);
+        Vector3[] restPoints = restMesh.vertices;
+        Destroy(restMesh);
         float maximum = 0f;
         for (int frame = 0; frame < 45; frame++)
         {
             int bone = 4;
-            skin.bones[bone].localRotation = this.rest[bone] *
+            skin.bones[bone].localRotation = rest[bone] *
                 Quaternion.Euler(0f, 0f, Mathf.Sin(frame * Mathf.PI * 2f / 45f) * 3f);
             yield return null;
             Mesh now = new Mesh();
@@ -211,7 +211,7 @@ public class ToonSampleRunner : MonoBehaviour
                 Capture($"Frames/SkinProbe/{"ABC"[mat]}/{frame:D4}", 384);
             }
         }
-        for (int i = 0; i < this.rest.Length; i++) skin.bones[i].localRotation = this.rest[i];
+        for (int i = 0; i < rest.Length; i++) skin.bones[i].localRotation = rest[i];
 
         bool unchanged = originalFingerprint == Fingerprint();
         string result = "{\"engine\":\"Unity " + Application.unityVersion + "\",\"device\":\"" +
