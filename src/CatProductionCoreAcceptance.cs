@@ -121,6 +121,7 @@ public sealed class CatProductionCoreAcceptance : MonoBehaviour
             expectedDisconnect=false;
             if(!result.reconnectVerified) failures.Add("Actual disconnect/snapshot recovery failed");
             cases.Add("actual-tcp-disconnect-recovery");
+            scenarioEvents.Remove("sleep-pet"); scenarioClips.Remove("sleep-pet");
             client.ResetCase("sleep-pet"); yield return new WaitForSecondsRealtime(8f);
             for(int touch=0;touch<35;touch++) client.Pet();
             yield return new WaitForSecondsRealtime(5f);

@@ -120,7 +120,7 @@ public sealed class CatProductionGallery : MonoBehaviour
         if (!showControls) return;
         GUILayout.BeginArea(new Rect(15f, 15f, 360f, 690f), GUI.skin.box);
         autonomous = GUILayout.Toggle(autonomous, "Autonomous (Core)");
-        GUILayout.Label(autonomous ? presenter.CurrentGoal + " / " + presenter.CurrentClip + " " + presenter.RubCaption : assets.clips[clipIndex].name);
+        GUILayout.Label(autonomous && presenter ? presenter.CurrentGoal + " / " + presenter.CurrentClip + " " + presenter.RubCaption : assets.clips[clipIndex].name);
         GUILayout.BeginHorizontal();
         if (GUILayout.Button("Previous clip")) Play(assets.clips[(clipIndex + assets.clips.Length - 1) % assets.clips.Length].name, 0, 0);
         if (GUILayout.Button("Next clip")) Play(assets.clips[(clipIndex + 1) % assets.clips.Length].name, 0, 0);
